@@ -116,6 +116,7 @@ namespace WMICommand.Tests
             output.Text = "earlier";
             string message = null;
 
+            // Under Mono the message box is a form that keeps its text in msgbox_text.
             ClickWithDialog("btnRunQueries", dialog =>
             {
                 message = (string)dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
