@@ -55,7 +55,7 @@ namespace System.Management
             QueryString = queryString;
         }
 
-        public string QueryString { get; private set; }
+        internal string QueryString { get; private set; }
     }
 
     public class ManagementObjectSearcher
