@@ -237,10 +237,10 @@ namespace WMICommand
         private void btnRunQueries_Click(object sender, EventArgs e)
         {
             // Field values are copied as they stand when the button is clicked. A field still
-            // showing its hint passes the hint text.
-            domain = txtDomain.Text;
-            username = txtUsername.Text;
-            password = txtPassword.Text;
+            // showing its gray hint passes empty text.
+            domain = txtDomain.ForeColor == Color.Gray ? "" : txtDomain.Text;
+            username = txtUsername.ForeColor == Color.Gray ? "" : txtUsername.Text;
+            password = txtPassword.ForeColor == Color.Gray ? "" : txtPassword.Text;
 
             // Nothing runs until a query button has set the WQL text.
             if (string.IsNullOrEmpty(selectedQuery))
@@ -273,7 +273,7 @@ namespace WMICommand
             StringBuilder result = new StringBuilder();
             ConnectionOptions options = new ConnectionOptions
             {
-                Username = domain + "\\" + username,
+                Username = domain == "" ? username : domain + "\\" + username,
                 Password = password,
                 Impersonation = ImpersonationLevel.Impersonate,
                 Authentication = AuthenticationLevel.PacketPrivacy,

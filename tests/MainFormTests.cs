@@ -107,6 +107,9 @@ namespace WMICommand.Tests
             Assert.Contains(string.Join(Environment.NewLine, "Results for localhost:", "instance of Win32_ComputerSystem",
                 "{", "\tName = \"" + Environment.MachineName + "\";"), output);
             Assert.Contains(string.Join(Environment.NewLine, "Results for no-such-host:", "Failed to connect to no-such-host: "), output);
+            // The credential fields were left showing their hints, so no domain, user or password is passed.
+            Assert.All(new[] { "domain", "username", "password" }, name =>
+                Assert.Equal("", typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)));
         }
 
         [Fact]
