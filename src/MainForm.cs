@@ -286,11 +286,16 @@ namespace WMICommand
             {
                 scope.Connect();
                 ObjectQuery objectQuery = new ObjectQuery(query);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objectQuery);
-
-                foreach (ManagementObject managementObject in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objectQuery))
+                using (ManagementObjectCollection managementObjects = searcher.Get())
                 {
-                    result.AppendLine(managementObject.GetText(TextFormat.Mof));
+                    foreach (ManagementObject managementObject in managementObjects)
+                    {
+                        using (managementObject)
+                        {
+                            result.AppendLine(managementObject.GetText(TextFormat.Mof));
+                        }
+                    }
                 }
             }
             catch (Exception ex)

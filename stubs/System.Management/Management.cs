@@ -3,6 +3,7 @@
 // Credentials are taken and not checked.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
 using System.Text;
@@ -58,7 +59,7 @@ namespace System.Management
         internal string QueryString { get; private set; }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : Component
     {
         private ObjectQuery query;
 
@@ -67,11 +68,11 @@ namespace System.Management
             this.query = query;
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             // SELECT * FROM Class: the class is the last word.
             string className = query.QueryString.Substring(query.QueryString.LastIndexOf(' ') + 1);
-            var objects = new List<ManagementObject>();
+            var objects = new ManagementObjectCollection();
             switch (className)
             {
                 case "Win32_Process":
@@ -100,7 +101,15 @@ namespace System.Management
         }
     }
 
-    public class ManagementObject
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+            Clear();
+        }
+    }
+
+    public class ManagementObject : Component
     {
         private string className;
         private List<KeyValuePair<string, object>> properties = new List<KeyValuePair<string, object>>();
