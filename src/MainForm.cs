@@ -186,22 +186,30 @@ namespace WMICommand
 
         private void btnLoadHosts_Click(object sender, EventArgs e)
         {
-            OpenFileDialog dialog = new OpenFileDialog();
-            if (dialog.ShowDialog() == DialogResult.OK)
+            using (OpenFileDialog dialog = new OpenFileDialog())
             {
-                string[] lines = File.ReadAllLines(dialog.FileName);
-                // Appends to the hosts already loaded, so loading the same file twice shows each
-                // name twice.
-                hosts.AddRange(lines);
-                DisplayHosts();
+                if (dialog.ShowDialog() == DialogResult.OK)
+                {
+                    string[] lines = File.ReadAllLines(dialog.FileName);
+                    // Appends to the hosts already loaded, so loading the same file twice shows each
+                    // name twice.
+                    hosts.AddRange(lines);
+                    DisplayHosts();
+                }
             }
         }
 
         private void DisplayHosts()
         {
             // The panel is rebuilt from the whole list each time, so earlier buttons are not
-            // repeated.
+            // repeated; the removed ones are disposed.
+            Control[] oldButtons = new Control[flowLayoutPanelHosts.Controls.Count];
+            flowLayoutPanelHosts.Controls.CopyTo(oldButtons, 0);
             flowLayoutPanelHosts.Controls.Clear();
+            foreach (Control oldButton in oldButtons)
+            {
+                oldButton.Dispose();
+            }
             foreach (string host in hosts)
             {
                 Button hostButton = new Button
