@@ -336,8 +336,8 @@ namespace WMICommand
         private void AddPlaceholderText(object sender, EventArgs e)
         {
             var textBox = sender as TextBox;
-            // A box left empty or whitespace-only gets its hint back, so an empty field reads as
-            // the hint text again.
+            // A box left empty or whitespace-only gets its hint back in gray, and is read as empty
+            // again.
             if (textBox != null && string.IsNullOrWhiteSpace(textBox.Text))
             {
                 textBox.ForeColor = Color.Gray;
